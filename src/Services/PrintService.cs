@@ -175,7 +175,7 @@ public class PrintService
 
         // Settings are reloaded on every print, so changes apply without a restart.
         var level = _settingsService.Load().PrintSharpening;
-        return level == PrintSharpeningLevel.None ? bitmap : ApplySharpening(bitmap, level);
+        return level == PrintSharpeningLevel.Off ? bitmap : ApplySharpening(bitmap, level);
     }
 
     private Image BuildPrintVisual(BitmapSource bitmap, Size pageSize)

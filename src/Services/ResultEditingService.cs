@@ -952,5 +952,5 @@ public class ResultEditingService
 
     // Shared face detector used by the Glam filter.
     private static readonly FaceDetectionService _faceDetection = new(
-        Path.Combine(PhotoBoothClient.AppPaths.BundledModelsRoot, "haarcascade_frontalface_default.xml"));
+        Path.Combine(AppPaths.BundledModelsRoot, "haarcascade_frontalface_default.xml"));
 }

@@ -58,7 +58,7 @@ public partial class AlignLivePreviewElementsWindow : Window
         var hasUploadedIcon = _event.LivePreviewIconPath != null && File.Exists(_event.LivePreviewIconPath);
         _iconBaseSize = hasUploadedIcon ? 260 : 100;
         PreviewIconImage.Source = ThumbnailLoader.Load(
-            hasUploadedIcon ? _event.LivePreviewIconPath! : AppPaths.DefaultLivePreviewIconPath, decodeToBitmap: true);
+            hasUploadedIcon ? _event.LivePreviewIconPath! : AppPaths.DefaultLivePreviewIconPath, ignoreCache: true);
 
         // The camera is created on a background path after construction, so it is disposed only
         // when the window closes, whatever state it reached.

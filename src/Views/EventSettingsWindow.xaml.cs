@@ -251,9 +251,9 @@ namespace PhotoBoothClient.Views
         private void RefreshAiPortraitSettingsSummary()
         {
             // The summary has two parts, for example "Locked to: Retro · Digital only". Any style
-            // rule other than LockTheme reads as guest choice, and any delivery rule other than
+            // rule other than EnforceSamePreset reads as guest choice, and any delivery rule other than
             // AllowPrinting reads as digital only.
-            var stylePart = _event.AiPortraitStyleRule == AiPortraitStyleRule.LockTheme
+            var stylePart = _event.AiPortraitStyleRule == AiPortraitStyleRule.EnforceSamePreset
                 ? (string.IsNullOrEmpty(_event.AiPortraitThemeLockDisplayName)
                     ? "Locked - no theme chosen yet"
                     : $"Locked to: {_event.AiPortraitThemeLockDisplayName}")

@@ -34,8 +34,8 @@ public partial class FinalPhotosGalleryWindow : Window
             .Select(x =>
             {
                 // A picture that fails to load is dropped rather than stopping the whole screen;
-                // decodeAsThumbnail is false so tiles shown 480 wide keep full detail.
-                try { return new SessionCard(x.SessionId, ThumbnailLoader.Load(x.PngPath, decodeAsThumbnail: false)); }
+                // Load decodes at full size, so tiles shown 480 wide keep full detail.
+                try { return new SessionCard(x.SessionId, ThumbnailLoader.Load(x.PngPath, ignoreCache: false)); }
                 catch { return null; }
             })
             .Where(c => c != null)

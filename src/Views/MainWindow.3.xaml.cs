@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Brushes = System.Windows.Media.Brushes;
 using Image = System.Windows.Controls.Image;
-using PhotoBoothClient.Common;
 using PhotoBoothClient.Models;
 using PhotoBoothClient.Services;
 using QRCoder;
@@ -34,9 +33,9 @@ public partial class MainWindow : Window
         if (aiJob == null) { AiPortraitGeneratingOverlay.Visibility = Visibility.Collapsed; AiPortraitFailedOverlay.Visibility = Visibility.Collapsed; RegenerateAiPortraitButton.Visibility = Visibility.Collapsed; return; }
 
         var aiQueueStatus = App.AiPortraitAutoQueue.GetJobStatus(aiJob.JobId);
-        // A job the auto-queue does not report yet is treated as queued, which shows the
+        // A job the auto-queue does not report yet is treated as generating, which shows the
         // "Generating" overlay.
-        var aiStatus = aiQueueStatus?.Status ?? AiPortraitGenerationJobStatus.Queued;
+        var aiStatus = aiQueueStatus?.Status ?? AiPortraitGenerationJobStatus.Generating;
 
         // Success alone is not enough; without a result path the tile stays in the "Generating"
         // branch.
@@ -86,9 +85,9 @@ public partial class MainWindow : Window
         else
         {
             var aiQueueStatus = App.AiPortraitAutoQueue.GetJobStatus(aiJob.JobId);
-            // A job the auto-queue does not report yet is treated as still queued, so the tile
+            // A job the auto-queue does not report yet is treated as still generating, so the tile
             // keeps showing "Generating".
-            var aiStatus = aiQueueStatus?.Status ?? AiPortraitGenerationJobStatus.Queued;
+            var aiStatus = aiQueueStatus?.Status ?? AiPortraitGenerationJobStatus.Generating;
 
             // Skipped means no portrait will ever come, so the button is hidden and a guest
             // viewing the portrait toggle falls back to the photo view.
@@ -173,7 +172,7 @@ public partial class MainWindow : Window
     private (string Prompt, string DisplayName, IReadOnlyDictionary<string, string>? ReferenceImages)? ResolveCurrentAiPortraitPromptForSession()
     {
         // A locked theme wins over the guest's own pick, even if the guest chose a style earlier.
-        if (_boothEvent.AiPortraitStyleRule == AiPortraitStyleRule.ThemeLocked)
+        if (_boothEvent.AiPortraitStyleRule == AiPortraitStyleRule.EnforceSamePreset)
         {
             if (string.IsNullOrWhiteSpace(_boothEvent.AiPortraitThemeLockPrompt)) return null;
             var portraitPath = ResolvePresetPreviewPath(_boothEvent.AiPortraitThemeLockPortraitPreviewFileName);
@@ -394,8 +393,8 @@ public partial class MainWindow : Window
                 // The background is reloaded from disk for every frame.
                 var background = new BitmapImage(new Uri(_virtualBackgroundImagePath));
                 return _boothEvent.ChromaKeyEnabled
-                    ? _virtualBackground.CompositeChromaKey(rawFrame, background, _boothEvent.ChromaKeyColor, mirror: _appSettings.MirrorLiveView)
-                    : _virtualBackground.Composite(rawFrame, background, mirror: _appSettings.MirrorLiveView, isFrozenForCapture: false);
+                    ? _virtualBackground.CompositeChromaKey(rawFrame, background, _boothEvent.ChromaKeyColor, mirrorSubject: _appSettings.MirrorLiveView)
+                    : _virtualBackground.Composite(rawFrame, background, mirrorSubject: _appSettings.MirrorLiveView);
             }
             catch (Exception ex)
             {
@@ -433,7 +432,7 @@ public partial class MainWindow : Window
         else
         {
             // Built-in vector sticker, identified by the element's text.
-            content = VectorStickerLibrary.BuildScaled(el.Text, el.ColorHex, el.Width, el.Height, enhancedDropShadow: true);
+            content = VectorStickerLibrary.BuildScaled(el.Text, el.ColorHex, el.Width, el.Height, outline: true);
         }
         return content;
     }
@@ -529,7 +528,7 @@ public partial class MainWindow : Window
         bool printed = _printService.PrintDirectAlternating(_finalImagePath, _appSettings.PrinterName, _appSettings.SecondaryPrinterName, _appSettings.PrintToBothPrinters, copies, _appSettings.AutoRotateToFit);
         // The dialog fallback is used only if the direct print fails and the caller allows it.
         if (!printed && allowDialogFallback)
-            printed = _printService.PrintImage(_finalImagePath, fitToPage: true, autoRotate: _appSettings.AutoRotateToFit);
+            printed = _printService.PrintImage(_finalImagePath, showDialog: true, autoRotate: _appSettings.AutoRotateToFit);
         // A failed print is not counted against any limit.
         if (!printed) return;
 

@@ -637,7 +637,7 @@ public partial class SharingStationWindow : Window
         // If printing straight to the configured printer fails, the printer-selection dialog is
         // shown instead.
         if (!_printService.PrintDirect(_selectedPhotoPath, _appSettings.PrinterName))
-            _printService.PrintImage(_selectedPhotoPath, promptForPrinter: true);
+            _printService.PrintImage(_selectedPhotoPath, showDialog: true);
     }
 
     private void EmailButton_Click(object sender, RoutedEventArgs e)

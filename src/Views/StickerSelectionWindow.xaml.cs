@@ -62,7 +62,7 @@ public partial class StickerSelectionWindow : Window
 			.Select(s => new StickerCardItem(
 				s,
 				_selectedIds.Contains(s.Id),
-				ThumbnailLoader.Load(s.ImagePath, isRecurring: false)))
+				ThumbnailLoader.Load(s.ImagePath, ignoreCache: false)))
 			.ToList();
 	}
 

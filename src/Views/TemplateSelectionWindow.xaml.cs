@@ -89,7 +89,7 @@ public partial class TemplateSelectionWindow : Window
 			.Select(t => new TemplateCardItem(
 				t,
 				_selectedIds.Contains(t.Id),
-				ThumbnailLoader.Load(t.ThumbnailPath, isRecurring: true)))
+				ThumbnailLoader.Load(t.ThumbnailPath, ignoreCache: true)))
 			.ToList();
 	}
 

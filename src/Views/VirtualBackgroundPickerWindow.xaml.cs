@@ -38,7 +38,7 @@ namespace PhotoBoothClient.Views
             var entries = _library.LoadAll();
             // Thumbnails are loaded for the whole library on each reload, so every upload,
             // generation or delete pays that cost again.
-            var items = entries.Select(b => new BackgroundCardItem(b, ThumbnailLoader.Load(b.ImagePath, isUserPersonalization: false))).ToList();
+            var items = entries.Select(b => new BackgroundCardItem(b, ThumbnailLoader.Load(b.ImagePath, ignoreCache: false))).ToList();
             BackgroundList.ItemsSource = items;
             // Visibility depends on the entry count, not the item list, and the two always match
             // because every entry yields one card.

@@ -480,7 +480,7 @@ public partial class WelcomeScreenDesignerWindow : Window
         }
         _selectedElement = el;
         _selectedBorder = border;
-        border.BorderBrush = (Brush)Resources["BrandAccentBrush"];
+        border.BorderBrush = (Brush)FindResource("BrandAccentBrush");
         border.BorderThickness = new Thickness(2);
         RefreshPropertiesPanel();
     }
