@@ -1,0 +1,47 @@
+using System.IO;
+using PhotoBoothClient.Models;
+
+namespace PhotoBoothClient.Services;
+
+/// <summary>
+/// The account's own designs: the template folders in <see cref="AppPaths.CustomTemplatesRoot"/>,
+/// never the bundled ones.
+/// </summary>
+public class DesignerService
+{
+    /// <summary>
+    /// Read as TemplateService reads them but without the plan cap, so every design can still be
+    /// opened or deleted.
+    /// </summary>
+    public List<PhotoTemplate> LoadAllDesigns()
+    {
+        return new TemplateService(AppPaths.CustomTemplatesRoot).LoadAvailableTemplates(int.MaxValue);
+    }
+
+    /// <summary>
+    /// Removes the design's folder; an id that does not name a folder inside the root deletes
+    /// nothing.
+    /// </summary>
+    public void Delete(string id)
+    {
+        var folder = ResolveTemplateFolder(AppPaths.CustomTemplatesRoot, id);
+        if (folder != null && Directory.Exists(folder))
+            Directory.Delete(folder, recursive: true);
+    }
+
+    // The same guard as EventSyncService.ResolveTemplateFolder.
+    private static string? ResolveTemplateFolder(string root, string templateId)
+    {
+        var rootFull = Path.GetFullPath(root);
+        var folder = Path.GetFullPath(Path.Combine(rootFull, templateId));
+        var relative = Path.GetRelativePath(rootFull, folder);
+        // A relative path of "." or one that climbs out of the root means the id would resolve to
+        // the root itself or outside it, so such ids get no folder.
+        if (relative == "." || relative == ".."
+            || relative.StartsWith(".." + Path.DirectorySeparatorChar)
+            || relative.StartsWith(".." + Path.AltDirectorySeparatorChar)
+            || Path.IsPathRooted(relative))
+            return null;
+        return folder;
+    }
+}
