@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
@@ -46,6 +47,44 @@ public class UpdateService
         catch
         {
             return (false, "", "", "");
+        }
+    }
+
+    /// <summary>
+    /// Downloads the installer to a temp file that keeps the URL's file name, because the shell
+    /// needs its .exe or .msi extension to launch it. Progress is a 0..1 fraction and is reported
+    /// only when the server sends a Content-Length. A partial file is deleted on failure.
+    /// </summary>
+    public async Task<string> DownloadInstallerAsync(string downloadUrl, IProgress<double>? progress = null)
+    {
+        using var response = await _http.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead);
+        response.EnsureSuccessStatusCode();
+
+        // Resolved against BaseAddress, so a relative URL names its file too.
+        var fileName = Path.GetFileName(new Uri(_http.BaseAddress!, downloadUrl).LocalPath);
+        var installerPath = Path.Combine(Path.GetTempPath(), fileName);
+        var total = response.Content.Headers.ContentLength;
+        try
+        {
+            await using (var source = await response.Content.ReadAsStreamAsync())
+            await using (var target = File.Create(installerPath))
+            {
+                var buffer = new byte[81920];
+                long received = 0;
+                int read;
+                while ((read = await source.ReadAsync(buffer)) > 0)
+                {
+                    await target.WriteAsync(buffer.AsMemory(0, read));
+                    received += read;
+                    if (total > 0) progress?.Report((double)received / total.Value);
+                }
+            }
+            return installerPath;
+        }
+        catch
+        {
+            try { File.Delete(installerPath); } catch { }
+            throw;
         }
     }
 

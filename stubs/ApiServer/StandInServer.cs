@@ -10,6 +10,7 @@ public static class StandInServer
         builder.WebHost.UseUrls(url);
         builder.Logging.ClearProviders();
         var app = builder.Build();
+        app.MapAccountRoutes().MapSyncRoutes().MapAiRoutes();
         return app;
     }
 }
