@@ -100,7 +100,7 @@ public class AiPortraitGenerationJobTracker
     private static void CancelJobCore(AiPortraitGenerationJob job)
     {
         // A job that already ended keeps its final status; PrintPending is cleared either way.
-        if (job.Status == AiPortraitGenerationJobStatus.Running)
+        if (job.Status == AiPortraitGenerationJobStatus.Generating)
             job.Status = AiPortraitGenerationJobStatus.Cancelled;
 
         job.PrintPending = false;
