@@ -11,6 +11,7 @@ public static class StandInServer
         builder.Logging.ClearProviders();
         var app = builder.Build();
         app.MapSharingRoutes();
+        app.MapAccountRoutes().MapSyncRoutes().MapAiRoutes();
         return app;
     }
 }

@@ -7,16 +7,14 @@ using Xunit;
 
 namespace PhotoBoothClient.Tests;
 
-public class SharingServiceTests : IClassFixture<StandInServerFixture>
+public class SharingServiceTests : IAsyncLifetime
 {
-    private readonly StandInServerFixture _server;
+    private ServerFixture _server = null!;
     private readonly SharingService _sharing = new(new AuthService());
 
-    public SharingServiceTests(StandInServerFixture server)
-    {
-        _server = server;
-        App.ApiBaseUrl = server.BaseUrl;
-    }
+    public async Task InitializeAsync() => _server = await ServerFixture.StartAsync();
+
+    public async Task DisposeAsync() => await _server.DisposeAsync();
 
     private static string WritePhoto(string name)
     {
@@ -87,7 +85,7 @@ public class SharingServiceTests : IClassFixture<StandInServerFixture>
     public async Task UploadRefusedWith401StaysQueuedAndReportsAnAuthFailure()
     {
         await using var refusing = WebApplication.Create();
-        refusing.Urls.Add($"http://127.0.0.1:{StandInServerFixture.FreeLoopbackPort()}");
+        refusing.Urls.Add(ServerFixture.FreeUrl());
         refusing.MapPost("/api/events/{eventId}/photos", () => Results.Unauthorized());
         await refusing.StartAsync();
         App.ApiBaseUrl = refusing.Urls.First();
