@@ -147,6 +147,13 @@ public class LocalBackupQueueService
                     continue;
                 }
 
+                // EventFileOrganizerService may have moved the file into its event folder since it
+                // was queued; back it up from there.
+                if (!File.Exists(entry.FilePath))
+                    entry.FilePath = EventFileOrganizerService.FindFiles(entry.EventId, Path.GetDirectoryName(entry.FilePath) ?? "",
+                        entry.Kind == "raw" ? "Raw" : entry.Kind == "final" ? "Output" : "GIF-MP4",
+                        Path.GetFileName(entry.FilePath), Path.GetFileName(entry.FilePath)).FirstOrDefault() ?? entry.FilePath;
+
                 if (!File.Exists(entry.FilePath))
                 {
                     LogDropped(entryFile, "source file no longer exists: " + entry.FilePath);

@@ -35,7 +35,7 @@ public partial class FinalPhotosGalleryWindow : Window
             {
                 // A picture that fails to load is dropped rather than stopping the whole screen;
                 // decodeAsThumbnail is false so tiles shown 480 wide keep full detail.
-                try { return new SessionCard(x.SessionId, ThumbnailLoader.Load(x.PngPath, decodeAsThumbnail: false)); }
+                try { return new SessionCard(x.SessionId, ThumbnailLoader.Load(x.FilePath, decodeAsThumbnail: false)); }
                 catch { return null; }
             })
             .Where(c => c != null)

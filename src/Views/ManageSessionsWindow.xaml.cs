@@ -35,7 +35,7 @@ public partial class ManageSessionsWindow : Window
         // A thumbnail that fails to load drops only its own card; the rest of the gallery still
         // shows.
         var cards = Services.LocalSessionGallery.LoadSessionThumbnails(_boothEvent.Id)
-            .Select(x => { try { return new SessionCard(x.SessionId, Services.ThumbnailLoader.Load(x.Thumbnail)); } catch { return null; } })
+            .Select(x => { try { return new SessionCard(x.SessionId, Services.ThumbnailLoader.Load(x.FilePath)); } catch { return null; } })
             .Where(c => c is not null)
             .ToList();
 

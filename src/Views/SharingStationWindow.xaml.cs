@@ -174,7 +174,7 @@ public partial class SharingStationWindow : Window
         if (_currentEventId != null)
         {
             return LocalSessionGallery.LoadSessionThumbnails(_currentEventId)
-                .Select(x => TryBuildCard(_currentEventId, x.SessionId, x.ThumbnailPath))
+                .Select(x => TryBuildCard(_currentEventId, x.SessionId, x.FilePath))
                 .Where(c => c != null)
                 .Select(c => c!).ToList();
         }
@@ -185,7 +185,7 @@ public partial class SharingStationWindow : Window
             return new List<SessionCard>();
 
         return LocalSessionGallery.LoadAllSessionThumbnails()
-            .Select(x => TryBuildCard(x.EventId, x.SessionId, x.ThumbnailPath))
+            .Select(x => TryBuildCard(x.EventId, x.SessionId, x.FilePath))
             .Where(c => c != null)
             .Select(c => c!).ToList();
     }
