@@ -51,6 +51,8 @@ public class EventFileOrganizerServiceTests
         Assert.True(File.Exists(Organized(AppPaths.OutputRoot, "Output", "old_a.jpg")));
         Assert.True(File.Exists(Organized(AppPaths.OutputRoot, "GIF-MP4", "old_a.mp4")));
         Assert.True(File.Exists(Organized(AppPaths.RawShotsRoot, "Raw", "old_0.jpg")));
+        // The entry would otherwise be drained or counted by later tests' queues.
+        Directory.Delete(AppPaths.UploadQueueRoot, recursive: true);
     }
 
     [Fact]
