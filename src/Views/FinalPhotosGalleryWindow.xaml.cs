@@ -35,7 +35,7 @@ public partial class FinalPhotosGalleryWindow : Window
             {
                 // A picture that fails to load is dropped rather than stopping the whole screen;
                 // Load decodes at full size, so tiles shown 480 wide keep full detail.
-                try { return new SessionCard(x.SessionId, ThumbnailLoader.Load(x.PngPath, ignoreCache: false)); }
+                try { return new SessionCard(x.SessionId, ThumbnailLoader.Load(x.FilePath, ignoreCache: false)); }
                 catch { return null; }
             })
             .Where(c => c != null)
