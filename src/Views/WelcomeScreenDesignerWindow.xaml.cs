@@ -78,7 +78,7 @@ public partial class WelcomeScreenDesignerWindow : Window
         }
     }
 
-    private static Border MakeSwatch(string hex, Action onClick)
+    internal static Border MakeSwatch(string hex, Action onClick)
     {
         var border = new Border
         {
@@ -580,8 +580,8 @@ public partial class WelcomeScreenDesignerWindow : Window
     }
 
     // Eleven preset hues shared by every colour property on this page
-    // (background, gradient end, text, sticker).
-    private static readonly string[] ColorSwatchChoices =
+    // (background, gradient end, text, sticker), and FrameDesignerWindow's background rows.
+    internal static readonly string[] ColorSwatchChoices =
     {
         "#2D2D44", "#16162A", "#E94560", "#0F3460", "#533483",
         "#FF6B9D", "#00D2D3", "#FFA502", "#2ECC71", "#000000", "#FFFFFF"
