@@ -24,24 +24,8 @@ public class DesignerService
     /// </summary>
     public void Delete(string id)
     {
-        var folder = ResolveTemplateFolder(AppPaths.CustomTemplatesRoot, id);
+        var folder = EventSyncService.ResolveTemplateFolder(AppPaths.CustomTemplatesRoot, id);
         if (folder != null && Directory.Exists(folder))
             Directory.Delete(folder, recursive: true);
-    }
-
-    // The same guard as EventSyncService.ResolveTemplateFolder.
-    private static string? ResolveTemplateFolder(string root, string templateId)
-    {
-        var rootFull = Path.GetFullPath(root);
-        var folder = Path.GetFullPath(Path.Combine(rootFull, templateId));
-        var relative = Path.GetRelativePath(rootFull, folder);
-        // A relative path of "." or one that climbs out of the root means the id would resolve to
-        // the root itself or outside it, so such ids get no folder.
-        if (relative == "." || relative == ".."
-            || relative.StartsWith(".." + Path.DirectorySeparatorChar)
-            || relative.StartsWith(".." + Path.AltDirectorySeparatorChar)
-            || Path.IsPathRooted(relative))
-            return null;
-        return folder;
     }
 }

@@ -30,7 +30,7 @@ public class EventSyncService
         return http;
     }
 
-    private static string? ResolveTemplateFolder(string root, string templateId)
+    internal static string? ResolveTemplateFolder(string root, string templateId)
     {
         var rootFull = Path.GetFullPath(root);
         var folder = Path.GetFullPath(Path.Combine(rootFull, templateId));
