@@ -72,7 +72,7 @@ public partial class TemplateService
         {
             template = JsonSerializer.Deserialize<PhotoTemplate>(File.ReadAllText(manifestPath), ManifestOptions);
         }
-        catch (JsonException)
+        catch
         {
             return null;
         }
