@@ -12,8 +12,8 @@ namespace PhotoBoothClient.Services;
 /// </summary>
 public partial class TemplateService
 {
-    private const string ManifestFileName = "manifest.json";
-    private const string ThumbnailFileName = "thumbnail.png";
+    internal const string ManifestFileName = "manifest.json";
+    internal const string ThumbnailFileName = "thumbnail.png";
     private const string OverlayFileName = "overlay.png";
     private const string BackgroundFileName = "background.png";
 
