@@ -8,7 +8,7 @@ public enum PreviewMode { Photo, Gif, AiPortrait }
 public enum ScreenOrientation { Landscape, Portrait }
 public enum CameraKind { Canon, Webcam }
 
-public enum ThumbnailPosition { Top, Bottom, Left, Right }
+public enum ThumbnailPosition { Left, Right, Top, Bottom }
 
 public enum PrintSharpeningLevel { Off, Low, Medium, High }
 public enum DesignElementType { Text, Sticker, Image }

@@ -62,7 +62,7 @@ public partial class SettingsWindow : Window
 
         OverlayThumbnailsCheckBox.IsChecked = _settings.OverlayThumbnailsOnLiveView;
         ThumbnailPositionCombo.IsEnabled = _settings.OverlayThumbnailsOnLiveView;
-        // This cast relies on the ComboBoxItem order in the XAML (Top, Bottom, Left, Right)
+        // This cast relies on the ComboBoxItem order in the XAML (Left, Right, Top, Bottom)
         // matching the enum's numeric order. The same holds for ResultActionButtonsPosition and
         // PrintSharpening.
         ThumbnailPositionCombo.SelectedIndex = (int)_settings.ThumbnailPosition;

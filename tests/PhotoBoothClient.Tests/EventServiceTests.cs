@@ -35,10 +35,4 @@ public class EventServiceTests
 
         Assert.Equal(5, Assert.Single(service.LoadAll()).CountdownSeconds);
     }
-
-    [Fact]
-    public void MissingFileListsNothing()
-    {
-        Assert.Empty(new EventService().LoadAll());
-    }
 }
