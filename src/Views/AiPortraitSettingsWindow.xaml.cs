@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Microsoft.Win32;
 using PhotoBoothClient.Models;
@@ -213,6 +214,58 @@ public partial class AiPortraitSettingsWindow : Window
             : _artPreset == null ? $"Art style: Custom: {_artDisplayName}" : $"Art style: {_artDisplayName}";
         ArtThumbnail.Source = _artPreset == null ? null : ThumbnailLoader.Load(_artPreset.PreviewPath);
         ArtThumbnail.Visibility = _artPreset == null ? Visibility.Collapsed : Visibility.Visible;
+
+        // A theme is set when it has a prompt, the same test the capture station makes.
+        TestThemeButton.IsEnabled = !string.IsNullOrWhiteSpace(_event.AiPortraitThemeLockPrompt);
+    }
+
+    /// <summary>
+    /// Generates the locked theme on the bundled test photo as a test preview, with the uploaded
+    /// reference images the capture station sends. The server keeps test previews as the history
+    /// the style browser's "Others" list shows and as the free-to-use combos.
+    /// </summary>
+    private async void TestThemeButton_Click(object sender, RoutedEventArgs e)
+    {
+        TestThemeButton.Content = "Testing...";
+        TestThemeButton.IsEnabled = false;
+        try
+        {
+            var references = new Dictionary<string, string>();
+            foreach (var (isSet, slot) in new[]
+            {
+                (_event.AiPortraitReferenceSubjectSet, AiPortraitReferenceImageService.SlotSubject),
+                (_event.AiPortraitReferenceSceneSet, AiPortraitReferenceImageService.SlotScene),
+                (_event.AiPortraitReferenceStyleSet, AiPortraitReferenceImageService.SlotStyle),
+                (_event.AiPortraitReferenceLogoSet, AiPortraitReferenceImageService.SlotLogo)
+            })
+            {
+                if (isSet && await _referenceImages.DownloadIfMissingAsync(_event.Id, slot) is { } local)
+                    references[slot] = local;
+            }
+
+            var result = await new AiPortraitGenerationService(_authService).GenerateAsync(
+                AppPaths.DefaultAiPortraitTestPhotoPath,
+                _event.AiPortraitThemeLockPrompt!,
+                references,
+                testPreview: new AiPortraitTestPreviewInfo(
+                    _event.Id,
+                    _event.AiPortraitThemeLockDisplayName ?? "Custom",
+                    _event.AiPortraitThemeLockPortraitPreviewFileName,
+                    _event.AiPortraitThemeLockArtPreviewFileName));
+            // The image is read into memory, so its temp file can go at once.
+            TestResultImage.Source = ThumbnailLoader.Load(result.ImagePath);
+            TestResultImage.Visibility = Visibility.Visible;
+            File.Delete(result.ImagePath);
+        }
+        catch (AiPortraitGenerationException ex)
+        {
+            MessageBox.Show(ex.Message, "AI Portrait Settings");
+        }
+        finally
+        {
+            TestThemeButton.Content = "Test";
+            TestThemeButton.IsEnabled = !string.IsNullOrWhiteSpace(_event.AiPortraitThemeLockPrompt);
+        }
     }
 
     private void GuestQuestionBox_LostFocus(object sender, RoutedEventArgs e) => SaveGuestQuestions();
