@@ -230,6 +230,9 @@ public class AiPortraitAutoGenerationQueueService
             entry.Status = "Succeeded";
             entry.ResultImagePath = result.ImagePath;
             entry.ErrorMessage = null;
+            // A print requested (or withdrawn) while generating was saved to the file meanwhile;
+            // it is taken over so this save does not lose it.
+            entry.PrintPending = LoadEntry(entry.JobId)?.PrintPending ?? entry.PrintPending;
             // The success is saved before the upload enqueue and the print, so a failure in either
             // can't cause the job to generate again.
             SaveEntry(entry);
@@ -277,6 +280,7 @@ public class AiPortraitAutoGenerationQueueService
             // 20s, 40s, 80s, 160s, 320s, capped at 600s - biased toward recovering soon after a short blip.
             var backoffSeconds = Math.Min(600, 20 * Math.Pow(2, entry.AttemptCount - 1));
             entry.NextAttemptUtc = DateTime.UtcNow.AddSeconds(backoffSeconds);
+            entry.PrintPending = LoadEntry(entry.JobId)?.PrintPending ?? entry.PrintPending; // as on success
         }
         SaveEntry(entry);
     }
@@ -298,7 +302,8 @@ public class AiPortraitAutoGenerationQueueService
 
         // A failed print keeps PrintPending set, so the drain retries it every tick until it
         // succeeds or the 12h limit clears it.
-        var printed = new PrintService().PrintDirect(entry.ResultImagePath, aiPrinter, 1, true);
+        // PrintDirect builds WPF visuals, so it runs on the UI thread even from the timer's thread.
+        var printed = System.Windows.Application.Current.Dispatcher.Invoke(() => new PrintService().PrintDirect(entry.ResultImagePath, aiPrinter, 1, true));
         if (printed)
         {
             entry.PrintPending = false;

@@ -69,7 +69,8 @@ public partial class MainWindow : Window
     /// Re-checks the result-screen AI portrait toggle tile against the current job state
     /// and updates visibility + thumbnail accordingly. Returns true once the tile has left
     /// the "Generating" state (done, failed or skipped) so the poll timer can stop, and also
-    /// resumes the result-screen timeout that auto-generation paused up front.
+    /// resumes the result-screen timeout that auto-generation paused up front, once the result
+    /// screen is shown.
     ///
     /// <paramref name="allowReveal"/> controls whether this call is allowed to show or hide the
     /// whole toggle button. Calls without it keep the button as it is and only sync the tile
@@ -137,7 +138,9 @@ public partial class MainWindow : Window
 
         // The timeout is resumed only once per job; clearing the flag first stops later poll ticks
         // or refreshes from resuming it again.
-        if (tileReady && _aiPortraitTimeoutPausedForCurrentJob)
+        // The bar is visible only on the result screen; a job that finishes before it is shown is
+        // resumed there by the call that reveals the tile.
+        if (tileReady && _aiPortraitTimeoutPausedForCurrentJob && ResultScreenTimeoutBar.Visibility == Visibility.Visible)
         {
             _aiPortraitTimeoutPausedForCurrentJob = false;
             ResumeResultScreenTimeout();
@@ -216,7 +219,9 @@ public partial class MainWindow : Window
 
         // Hold the result-screen auto-timeout open until this job actually lands (or clearly
         // fails) — otherwise a slow generation could run past the timeout mid-flight.
-        PauseResultScreenTimeout();
+        // A job started again while an earlier one still holds the pause (a retake of the first
+        // shot) keeps that one pause.
+        if (!_aiPortraitTimeoutPausedForCurrentJob) PauseResultScreenTimeout();
         // Set right after pausing so RefreshAiPortraitToggleTile knows it owns the matching
         // resume.
         _aiPortraitTimeoutPausedForCurrentJob = true;

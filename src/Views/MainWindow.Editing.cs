@@ -400,6 +400,11 @@ namespace PhotoBoothClient.Views
                 }
             }
 
+            // Start the result screen lockout (see StartResultScreenTimeout).
+            // It starts before the portrait tile is revealed, so the reveal can resume a countdown
+            // that the portrait job paused.
+            StartResultScreenTimeout();
+
             if ((_authService.CurrentTenant?.AllowAiPortraitGeneration ?? false)
                 && _boothEvent.AiPortraitAutoGenerateEnabled
                 && _capturedShots.Count > 0)
@@ -407,9 +412,6 @@ namespace PhotoBoothClient.Views
                 ResultMediaTogglePanel.Visibility = Visibility.Visible;
                 RefreshAiPortraitToggleTile(true);
             }
-
-            // Start the result screen lockout (see StartResultScreenTimeout).
-            StartResultScreenTimeout();
 
             if (_appSettings.AutoPrintEnabled)
             {
