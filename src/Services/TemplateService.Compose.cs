@@ -68,7 +68,7 @@ public partial class TemplateService
             : LoadIfExists(TemplateFile(template, template.BackgroundImageFileName));
         return Render(template, 1.0, (dc, canvas) =>
         {
-            dc.DrawRectangle(BuildBackgroundBrush(template), null, canvas);
+            dc.DrawRectangle(WelcomeScreenService.BuildBackgroundBrush(template), null, canvas);
             DrawIfAny(dc, backgroundPng, canvas);
             if (backgroundImage != null)
             {
@@ -317,16 +317,5 @@ public partial class TemplateService
         var bitmap = BitmapSource.Create(1, 1, 96, 96, PixelFormats.Bgra32, null, new byte[4], 4);
         bitmap.Freeze();
         return bitmap;
-    }
-
-    // The same brush as WelcomeScreenService's background.
-    private static Brush BuildBackgroundBrush(PhotoTemplate template)
-    {
-        if (template.BackgroundColorHex2 is null)
-            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(template.BackgroundColorHex));
-        return new LinearGradientBrush(
-            (Color)ColorConverter.ConvertFromString(template.BackgroundColorHex),
-            (Color)ColorConverter.ConvertFromString(template.BackgroundColorHex2),
-            90);
     }
 }

@@ -40,8 +40,9 @@ public partial class TemplateService
         var templates = new List<PhotoTemplate>();
         foreach (var root in _roots.Where(Directory.Exists))
         {
-            // Sorted so the cap always keeps the same templates.
-            foreach (var dir in Directory.GetDirectories(root).OrderBy(d => d, StringComparer.Ordinal))
+            // Oldest folder first, so the cap keeps the templates already in use when a new one is
+            // added; the name breaks ties, so the cap always keeps the same templates.
+            foreach (var dir in Directory.GetDirectories(root).OrderBy(Directory.GetCreationTimeUtc).ThenBy(d => d, StringComparer.Ordinal))
             {
                 var template = LoadFromFolder(dir);
                 if (template != null && !templates.Any(t => t.Id == template.Id))

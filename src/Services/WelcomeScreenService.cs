@@ -179,7 +179,7 @@ public class WelcomeScreenService
         return rtb;
     }
 
-    private Brush BuildBackgroundBrush(PhotoTemplate screen)
+    internal static Brush BuildBackgroundBrush(PhotoTemplate screen)
     {
         if (screen.BackgroundColorHex2 is null)
             return new SolidColorBrush((Color)ColorConverter.ConvertFromString(screen.BackgroundColorHex));

@@ -15,7 +15,7 @@ public class TemplateServiceTests
     }
 
     [Fact]
-    public void BundledWinsOnASharedIdFoldersWithoutThumbnailAreSkippedAndTheCapHolds()
+    public void BundledWinsOnASharedIdFoldersWithoutThumbnailAreSkippedAndTheCapKeepsTheOldest()
     {
         var bundled = Path.Combine(TestEnvironment.Root, "Bundled");
         var custom = Path.Combine(TestEnvironment.Root, "Custom");
@@ -24,10 +24,13 @@ public class TemplateServiceTests
         WriteTemplate(custom, "strip-3", "Downloaded strip");
         WriteTemplate(custom, "b-one", "One");
         WriteTemplate(custom, "b-two", "Two");
+        // Set after the files are written: on Linux this is the folder's write time.
+        Directory.SetCreationTimeUtc(Path.Combine(custom, "b-one"), new DateTime(2025, 1, 2));
+        Directory.SetCreationTimeUtc(Path.Combine(custom, "b-two"), new DateTime(2025, 1, 1));
 
         var templates = new TemplateService(bundled, custom).LoadAvailableTemplates(2);
 
-        Assert.Equal(new[] { "strip-3", "b-one" }, templates.Select(t => t.Id));
+        Assert.Equal(new[] { "strip-3", "b-two" }, templates.Select(t => t.Id));
         Assert.Equal("Bundled strip", templates[0].Name);
         Assert.Equal(Path.Combine(bundled, "strip-3", "thumbnail.png"), templates[0].ThumbnailPath);
     }
