@@ -1,6 +1,7 @@
 // STAND-IN for the licensing server's sign-in, password and subscription routes, and for the
-// release server's update check. A stand-in for a licence server always refuses: no key, account
-// or setting lets a login through.
+// release server's update check and installer download. A stand-in for a licence server always
+// refuses: no key, account or setting lets a login through. A release is published by starting
+// the server with --Release:Installer=<file> --Release:Version=<version> [--Release:Notes=<text>].
 namespace PhotoBoothClient.Stubs.ApiServer;
 
 public static class AccountRoutes
@@ -19,8 +20,21 @@ public static class AccountRoutes
         // 401 makes the client sign out a session it restored from its cache.
         app.MapGet("/api/tenant/me", () => Results.Unauthorized());
 
-        // No release is published; the client reads 404 as "no update".
-        app.MapGet("/api/client/version", () => Results.NotFound());
+        // With no release published the client reads 404 as "no update". The download URL ends in
+        // the installer's file name, which the client keeps for the file it saves and starts.
+        var installer = app.Configuration["Release:Installer"] is { } path ? Path.GetFullPath(path) : null;
+        var version = app.Configuration["Release:Version"];
+        app.MapGet("/api/client/version", (HttpRequest request) => installer == null || version == null
+            ? Results.NotFound()
+            : Results.Ok(new
+            {
+                version,
+                downloadUrl = $"{request.Scheme}://{request.Host}/downloads/{Uri.EscapeDataString(Path.GetFileName(installer))}",
+                releaseNotes = app.Configuration["Release:Notes"] ?? "",
+            }));
+        app.MapGet("/downloads/{fileName}", (string fileName) => installer != null && fileName == Path.GetFileName(installer)
+            ? Results.File(installer, "application/octet-stream", fileName)
+            : Results.NotFound());
         return app;
     }
 }

@@ -1,7 +1,10 @@
 // STAND-IN for the sharing routes of the booth's cloud server (SharingService's calls): photo
-// uploads and their download links, event access codes, emails and session deletion. Everything
-// is kept in memory for as long as the server runs; no mail is sent, emails are only recorded.
+// uploads and their download links, event access codes, emails and session deletion, and the
+// plain HTML pages the booth's QR codes and links open (a session's photos, an event's gallery,
+// the online sharing station and the event report). Everything is kept in memory for as long as
+// the server runs; no mail is sent, emails are only recorded.
 using System.Collections.Concurrent;
+using System.Net;
 using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.StaticFiles;
 
@@ -61,15 +64,15 @@ public static class SharingRoutes
             return Results.Ok(new { sent = true });
         });
 
-        // An event gets its code on first request and keeps it; no report exists here, so
-        // reviewUrl is null.
+        // An event gets its code on first request and keeps it.
         app.MapGet("/api/events/{eventId}/access-code", (string eventId, HttpRequest request) =>
         {
             string code;
             lock (store)
                 code = store.CodesByEvent.GetOrAdd(eventId, _ => NewCode(store));
             var galleryUrl = $"{request.Scheme}://{request.Host}/gallery/{code}";
-            return Results.Ok(new { accessCode = code, galleryUrl, reviewUrl = (string?)null });
+            var reviewUrl = $"{request.Scheme}://{request.Host}/report/{Uri.EscapeDataString(eventId)}";
+            return Results.Ok(new { accessCode = code, galleryUrl, reviewUrl });
         });
 
         app.MapGet("/api/events/by-code/{code}", (string code) =>
@@ -85,6 +88,51 @@ public static class SharingRoutes
                 store.Photos.TryRemove(key, out _);
             return keys.Count == 0 ? Results.NotFound() : Results.NoContent();
         });
+
+        // The share QR's page: the tenant is not kept here, so the session's photos of every event are listed.
+        app.MapGet("/s/{tenantId}/{sessionId}", (string sessionId, HttpRequest request) =>
+            Page("Your photos", Sessions(request, store.Photos.Keys.Where(key => key.SessionId == sessionId))));
+
+        // The event QR's page.
+        app.MapGet("/gallery/{code}", (string code, HttpRequest request) =>
+        {
+            var eventId = store.CodesByEvent.FirstOrDefault(pair => pair.Value == code).Key;
+            return eventId == null
+                ? Page("Event not found", "<p>No event has that code.</p>", StatusCodes.Status404NotFound)
+                : Page($"Event {code}", Sessions(request, store.Photos.Keys.Where(key => key.EventId == eventId)));
+        });
+
+        // The online sharing station: the form comes back here with the code, which opens the gallery.
+        app.MapGet("/station", (string? code) => string.IsNullOrWhiteSpace(code)
+            ? Page("Find your photos", "<form action=\"/station\"><label>Event code <input name=\"code\" inputmode=\"numeric\"></label> <button>Open</button></form>")
+            : Results.Redirect($"/gallery/{Uri.EscapeDataString(code.Trim())}"));
+
+        // The event report: its code, its sessions and photos, and the emails recorded for it.
+        app.MapGet("/report/{eventId}", (string eventId, HttpRequest request) =>
+        {
+            var code = store.CodesByEvent.TryGetValue(eventId, out var c) ? c : "none";
+            var emails = string.Concat(store.Emails.Where(e => e.EventId == eventId).Select(e =>
+                $"<li>{Html(e.Kind)} to {Html(e.ToEmail)}, session {Html(e.SessionId)}: {Html(string.Join(", ", e.FileNames))}</li>"));
+            return Page($"Report for event {eventId}", $"<p>Access code: {Html(code)}</p>"
+                + Sessions(request, store.Photos.Keys.Where(key => key.EventId == eventId))
+                + $"<h2>Emails</h2><ul>{emails}</ul>");
+        });
+    }
+
+    private static string Html(string text) => WebUtility.HtmlEncode(text);
+
+    private static IResult Page(string title, string body, int statusCode = StatusCodes.Status200OK)
+        => Results.Content($"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width\">"
+            + $"<title>{Html(title)}</title></head><body><h1>{Html(title)}</h1>{body}</body></html>", "text/html; charset=utf-8", statusCode: statusCode);
+
+    /// <summary>The photos grouped by session, each a link to its download URL; or a line saying there are none.</summary>
+    private static string Sessions(HttpRequest request, IEnumerable<(string EventId, string SessionId, string FileName)> keys)
+    {
+        var sessions = keys.OrderBy(key => key.SessionId).ThenBy(key => key.FileName).GroupBy(key => key.SessionId).Select(session =>
+            $"<h2>Session {Html(session.Key)}</h2><ul>" + string.Concat(session.Select(key =>
+                $"<li><a href=\"{Html(DownloadUrl(request, key.EventId, key.SessionId, key.FileName))}\">{Html(key.FileName)}</a></li>")) + "</ul>");
+        var html = string.Concat(sessions);
+        return html.Length == 0 ? "<p>No photos have been uploaded yet.</p>" : html;
     }
 
     private static async Task<string> StoreAsync(SharingStore store, string eventId, string sessionId, IFormFile file)
