@@ -2,6 +2,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace PhotoBoothClient.Services;
@@ -48,7 +49,15 @@ public class AiBackgroundGenerationService
         {
             // The error body is read as JSON, and a missing message falls back to the numeric
             // status, for example "Image generation failed (500)."
-            var error = await response.Content.ReadFromJsonAsync<GenerateErrorResponse>();
+            GenerateErrorResponse? error = null;
+            try
+            {
+                error = await response.Content.ReadFromJsonAsync<GenerateErrorResponse>();
+            }
+            catch (JsonException)
+            {
+                // An empty, HTML or plain-text body (e.g. from a proxy) leaves only the fallback.
+            }
             throw new AiBackgroundGenerationException(
                 error?.Message ?? $"Image generation failed ({(int)response.StatusCode}).");
         }

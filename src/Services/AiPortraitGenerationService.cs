@@ -101,7 +101,15 @@ public class AiPortraitGenerationService
             // The server's message is preferred, with the status code as a fallback, e.g. "Image
             // transformation failed (502).". The server's error code travels separately as the
             // second argument.
-            var error = await response.Content.ReadFromJsonAsync<GenerateErrorResponse>(cancellationToken);
+            GenerateErrorResponse? error = null;
+            try
+            {
+                error = await response.Content.ReadFromJsonAsync<GenerateErrorResponse>(cancellationToken);
+            }
+            catch (JsonException)
+            {
+                // An empty, HTML or plain-text body (e.g. from a proxy) leaves only the fallback.
+            }
             throw new AiPortraitGenerationException(error?.Message ?? $"Image transformation failed ({(int)response.StatusCode}).", error?.Error);
         }
 

@@ -90,8 +90,9 @@ public class AuthService
 
             return result;
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
+            // TaskCanceledException is the 20s client timeout on a slow or unreachable server.
             return new AuthResult { Success = false, ErrorMessage = $"Couldn't reach the licensing server: {ex.Message}" };
         }
     }
@@ -109,7 +110,7 @@ public class AuthService
             var body = await response.Content.ReadAsStringAsync();
             return string.IsNullOrWhiteSpace(body) ? "Couldn't change password." : body;
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return $"Couldn't reach the licensing server: {ex.Message}";
         }
@@ -213,9 +214,9 @@ public class AuthService
             CurrentTenant.AiPortraitGenerationsUsed = status.AiPortraitGenerationsUsed;
             CurrentTenant.AiCreditBalancePhp = status.AiCreditBalancePhp;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            // No connectivity — keep the cached session.
+            // No connectivity or the 20s client timeout — keep the cached session.
         }
     }
 

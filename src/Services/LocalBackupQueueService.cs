@@ -94,9 +94,9 @@ public class LocalBackupQueueService
             Path.Combine(AppPaths.BackupQueueRoot, $"{Guid.NewGuid():N}.json"),
             JsonSerializer.Serialize(entry));
 
-        // Triggers an immediate attempt; if a pass is already running, this entry waits for the
-        // next tick.
-        _ = ProcessQueueAsync();
+        // Triggers an immediate attempt on a pool thread, so a slow copy never blocks the caller;
+        // if a pass is already running, this entry waits for the next tick.
+        _ = Task.Run(ProcessQueueAsync);
     }
 
     private async Task ProcessQueueAsync()
@@ -204,6 +204,8 @@ public class LocalBackupQueueService
             var root = Path.GetPathRoot(destinationPath);
             // Relative paths have no root and are treated as not ready.
             if (string.IsNullOrEmpty(root)) return false;
+            // DriveInfo takes no network share (\\server\share); a share is ready when it can be reached.
+            if (root.StartsWith(@"\\")) return Directory.Exists(root);
             return new DriveInfo(root).IsReady;
         }
         catch

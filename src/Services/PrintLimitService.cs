@@ -35,14 +35,18 @@ public class PrintLimitService
     /// </summary>
     public int IncrementEventPrintCount(string eventId, int by = 1)
     {
-        var counts = Load();
+        var counts = Load(forUpdate: true);
         // by is not checked, so a negative value lowers the count.
         counts[eventId] = counts.GetValueOrDefault(eventId, 0) + by;
         Save(counts);
         return counts[eventId];
     }
 
-    private static Dictionary<string, int> Load()
+    /// <summary>
+    /// With <paramref name="forUpdate"/>, a file that can't be read (e.g. locked) throws instead of
+    /// reading as empty, so the Save that follows never overwrites counts it didn't read.
+    /// </summary>
+    private static Dictionary<string, int> Load(bool forUpdate = false)
     {
         try
         {
@@ -51,7 +55,7 @@ public class PrintLimitService
             // and every event's count is lost.
             return JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(CountsPath)) ?? new();
         }
-        catch
+        catch (Exception ex) when (!forUpdate || ex is JsonException)
         {
             return new Dictionary<string, int>();
         }

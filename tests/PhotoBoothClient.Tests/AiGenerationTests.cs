@@ -53,4 +53,24 @@ public class AiGenerationTests
 
         Assert.Equal("insufficient_credit", ex.ErrorCode);
     }
+
+    [Fact]
+    public async Task ErrorWithoutJsonBodyFallsBackToTheStatusCode()
+    {
+        var url = ServerFixture.FreeUrl();
+        await using var listener = WebApplication.Create();
+        listener.Urls.Add(url);
+        listener.MapPost("/api/ai-portrait/generate", () => Results.Text("<html>Bad Gateway</html>", "text/html", statusCode: 502));
+        listener.MapPost("/api/ai-background/generate", () => Results.Text("<html>Bad Gateway</html>", "text/html", statusCode: 502));
+        await listener.StartAsync();
+        App.ApiBaseUrl = url;
+
+        var portrait = await Assert.ThrowsAsync<AiPortraitGenerationException>(() =>
+            new AiPortraitGenerationService(new AuthService()).GenerateAsync(WritePhoto(), "as a knight"));
+        var background = await Assert.ThrowsAsync<AiBackgroundGenerationException>(() =>
+            new AiBackgroundGenerationService(new AuthService()).GenerateAsync("a sunset beach"));
+
+        Assert.Equal("Image transformation failed (502).", portrait.Message);
+        Assert.Equal("Image generation failed (502).", background.Message);
+    }
 }

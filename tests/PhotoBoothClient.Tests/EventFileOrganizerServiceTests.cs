@@ -69,6 +69,8 @@ public class EventFileOrganizerServiceTests
 
         new LocalBackupQueueService().Enqueue(raw, _event.Id, _event.Name, _event.CreatedUtc, "raw");
 
+        // The copy runs in the background.
+        SpinWait.SpinUntil(() => Directory.Exists(backupFolder) && Directory.EnumerateFiles(backupFolder, "*", SearchOption.AllDirectories).Any(), 10000);
         Assert.Single(Directory.GetFiles(backupFolder, Path.GetFileName(raw), SearchOption.AllDirectories));
     }
 
