@@ -50,6 +50,7 @@ public class AiPortraitAutoGenerationQueueService
     private AuthService? _authService;
     private Timer? _timer;
     private bool _processing;
+    private readonly HashSet<string> _printingJobs = new();
 
     /// <summary>
     /// Calling this again only swaps the auth service; the timer is created once, first firing
@@ -96,11 +97,17 @@ public class AiPortraitAutoGenerationQueueService
     /// </summary>
     public void RequestPrint(string jobId)
     {
-        var entry = LoadEntry(jobId);
-        if (entry is null || entry.PrintFulfilled) return;
+        QueueEntry? entry;
+        // Under the lock, so the drain's read of PrintPending and its save cannot fall between
+        // this read and this save and undo either.
+        lock (_lock)
+        {
+            entry = LoadEntry(jobId);
+            if (entry is null || entry.PrintFulfilled) return;
 
-        entry.PrintPending = true;
-        SaveEntry(entry);
+            entry.PrintPending = true;
+            SaveEntry(entry);
+        }
 
         // Before generation succeeds only the flag is stored, and the drain prints once the image
         // exists.
@@ -231,11 +238,15 @@ public class AiPortraitAutoGenerationQueueService
             entry.ResultImagePath = result.ImagePath;
             entry.ErrorMessage = null;
             // A print requested (or withdrawn) while generating was saved to the file meanwhile;
-            // it is taken over so this save does not lose it.
-            entry.PrintPending = LoadEntry(entry.JobId)?.PrintPending ?? entry.PrintPending;
-            // The success is saved before the upload enqueue and the print, so a failure in either
-            // can't cause the job to generate again.
-            SaveEntry(entry);
+            // it is taken over so this save does not lose it. The lock keeps RequestPrint's own
+            // read and save out of the gap.
+            lock (_lock)
+            {
+                entry.PrintPending = LoadEntry(entry.JobId)?.PrintPending ?? entry.PrintPending;
+                // The success is saved before the upload enqueue and the print, so a failure in either
+                // can't cause the job to generate again.
+                SaveEntry(entry);
+            }
             App.UploadQueue.Enqueue(result.ImagePath, entry.EventId, entry.SessionId, "ai_portrait");
             if (entry.PrintPending)
             {
@@ -269,20 +280,23 @@ public class AiPortraitAutoGenerationQueueService
     private void HandleAttemptFailure(QueueEntry entry, string message)
     {
         entry.ErrorMessage = message;
-        if (entry.AttemptCount >= MaxAttempts)
+        lock (_lock) // as on success
         {
-            entry.Status = "Failed";
-            entry.PrintPending = false; // nothing left to print for
-            LogQueueError($"job {entry.JobId} (session {entry.SessionId}) gave up after {entry.AttemptCount} attempts: {message}");
+            if (entry.AttemptCount >= MaxAttempts)
+            {
+                entry.Status = "Failed";
+                entry.PrintPending = false; // nothing left to print for
+                LogQueueError($"job {entry.JobId} (session {entry.SessionId}) gave up after {entry.AttemptCount} attempts: {message}");
+            }
+            else
+            {
+                // 20s, 40s, 80s, 160s, 320s, capped at 600s - biased toward recovering soon after a short blip.
+                var backoffSeconds = Math.Min(600, 20 * Math.Pow(2, entry.AttemptCount - 1));
+                entry.NextAttemptUtc = DateTime.UtcNow.AddSeconds(backoffSeconds);
+                entry.PrintPending = LoadEntry(entry.JobId)?.PrintPending ?? entry.PrintPending; // as on success
+            }
+            SaveEntry(entry);
         }
-        else
-        {
-            // 20s, 40s, 80s, 160s, 320s, capped at 600s - biased toward recovering soon after a short blip.
-            var backoffSeconds = Math.Min(600, 20 * Math.Pow(2, entry.AttemptCount - 1));
-            entry.NextAttemptUtc = DateTime.UtcNow.AddSeconds(backoffSeconds);
-            entry.PrintPending = LoadEntry(entry.JobId)?.PrintPending ?? entry.PrintPending; // as on success
-        }
-        SaveEntry(entry);
     }
 
     private void DelegatePrint(QueueEntry entry)
@@ -300,20 +314,38 @@ public class AiPortraitAutoGenerationQueueService
             return;
         }
 
-        // A failed print keeps PrintPending set, so the drain retries it every tick until it
-        // succeeds or the 12h limit clears it.
-        // PrintDirect builds WPF visuals, so it runs on the UI thread even from the timer's thread.
-        var printed = System.Windows.Application.Current.Dispatcher.Invoke(() => new PrintService().PrintDirect(entry.ResultImagePath, aiPrinter, 1, true));
-        if (printed)
+        // The guest's request and the drain's retry can reach here for the same job at once, so
+        // only one of them prints it; the file is read again so a print the other just finished
+        // is not repeated.
+        lock (_lock)
         {
-            entry.PrintPending = false;
-            entry.PrintFulfilled = true;
-            SaveEntry(entry);
+            if (!_printingJobs.Add(entry.JobId)) return;
         }
-        else
+        try
         {
-            // Spooler busy, printer hiccup, or the printer isn't configured in Windows - the next tick tries again.
-            LogQueueError($"job {entry.JobId} (session {entry.SessionId}) print to '{aiPrinter}' failed - will retry");
+            if (LoadEntry(entry.JobId)?.PrintFulfilled == true) return;
+            // A failed print keeps PrintPending set, so the drain retries it every tick until it
+            // succeeds or the 12h limit clears it.
+            // PrintDirect builds WPF visuals, so it runs on the UI thread even from the timer's thread.
+            var printed = System.Windows.Application.Current.Dispatcher.Invoke(() => new PrintService().PrintDirect(entry.ResultImagePath, aiPrinter, 1, true));
+            if (printed)
+            {
+                entry.PrintPending = false;
+                entry.PrintFulfilled = true;
+                SaveEntry(entry);
+            }
+            else
+            {
+                // Spooler busy, printer hiccup, or the printer isn't configured in Windows - the next tick tries again.
+                LogQueueError($"job {entry.JobId} (session {entry.SessionId}) print to '{aiPrinter}' failed - will retry");
+            }
+        }
+        finally
+        {
+            lock (_lock)
+            {
+                _printingJobs.Remove(entry.JobId);
+            }
         }
     }
 

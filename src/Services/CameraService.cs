@@ -507,10 +507,19 @@ namespace PhotoBoothClient.Services
                     // poll while the bitmap stays valid. OnLoad decodes immediately, before the
                     // MemoryStream is disposed.
                     Marshal.Copy(ptr, buffer, 0, (int)len);
-                    using var ms = new MemoryStream(buffer);
-                    var image = BitmapFrame.Create(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                    var correctedImage = ImageOrientationHelper.ApplyOrientation(image, ManualRotationDegrees);
-                    LiveViewFrameReady?.Invoke(correctedImage);
+                    // A frame that fails to decode, or a handler that throws, only drops this
+                    // frame, so the tick still releases both references below.
+                    try
+                    {
+                        using var ms = new MemoryStream(buffer);
+                        var image = BitmapFrame.Create(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                        var correctedImage = ImageOrientationHelper.ApplyOrientation(image, ManualRotationDegrees);
+                        LiveViewFrameReady?.Invoke(correctedImage);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log($"Live view frame dropped: {ex}");
+                    }
                 }
 
                 _liveViewStallStartedUtc = null;
@@ -689,6 +698,7 @@ namespace PhotoBoothClient.Services
             Log($"OnObjectEvent fired: inEvent=0x{inEvent:X}");
             if (inEvent == kEdsObjectEvent_DirItemRequestTransfer)
             {
+                IntPtr stream = IntPtr.Zero;
                 try
                 {
                     EdsGetDirectoryItemInfo(inRef, out EdsDirectoryItemInfo info);
@@ -698,7 +708,7 @@ namespace PhotoBoothClient.Services
                     string destPath = Path.Combine(_captureFolder, fileName);
 
                     Log($"Downloading '{info.szFileName}' ({info.Size} bytes) -> {destPath}");
-                    EdsCreateMemoryStream(info.Size, out IntPtr stream);
+                    EdsCreateMemoryStream(info.Size, out stream);
                     EdsDownload(inRef, info.Size, stream);
                     // The transfer is marked complete on the camera before the bytes are copied
                     // out of the stream.
@@ -708,7 +718,6 @@ namespace PhotoBoothClient.Services
                     byte[] data = new byte[info.Size];
                     Marshal.Copy(ptr, data, 0, (int)info.Size);
                     File.WriteAllBytes(destPath, data);
-                    EdsRelease(stream);
                     Log("Download complete");
                     PhotoCaptured?.Invoke(destPath);
                     Log("PhotoCaptured raised");
@@ -718,7 +727,12 @@ namespace PhotoBoothClient.Services
                     Log($"Download failed: {ex}");
                     CameraError?.Invoke("Download failed: " + ex.Message);
                 }
-                finally { EdsRelease(inRef); }
+                finally
+                {
+                    // The stream is released here, so a failed copy or file write does not leak it.
+                    if (stream != IntPtr.Zero) EdsRelease(stream);
+                    EdsRelease(inRef);
+                }
             }
             return EDS_ERR_OK;
         }

@@ -55,7 +55,8 @@ public class PrintService
         var printDialog = new PrintDialog();
         // GetPrintQueue throws when the name is unknown. PrintDirect checks that the printer is
         // installed first.
-        var queue = new PrintServer().GetPrintQueue(printerName);
+        using var server = new PrintServer();
+        using var queue = server.GetPrintQueue(printerName);
         printDialog.PrintQueue = queue;
         queue.Refresh();
         // The user's saved ticket is preferred, so the printer's configured paper and quality
@@ -76,8 +77,10 @@ public class PrintService
     /// <summary>Lists installed Windows printer names (for populating the admin printer pickers).</summary>
     public static IEnumerable<string> GetInstalledPrinters()
     {
-        foreach (var queue in new PrintServer().GetPrintQueues())
-            yield return queue.FullName;
+        using var server = new PrintServer();
+        using var queues = server.GetPrintQueues();
+        foreach (var queue in queues)
+            using (queue) yield return queue.FullName;
     }
 
     /// <summary>

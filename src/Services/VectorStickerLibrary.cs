@@ -284,15 +284,15 @@ public static class VectorStickerLibrary
                 canvas.Children.Add(bigPuff);
                 break;
 
-            // Xor of two overlapping circles keeps what lies in exactly one of them. This path is
-            // filled in both modes because it does not go through Outlined.
+            // Exclude keeps the part of the first circle that the second does not cover. This path
+            // is filled in both modes because it does not go through Outlined.
             case "moon":
-                // Crescent via Xor-combined path
+                // Crescent via Exclude-combined path
                 var crescent = new Path
                 {
                     Fill = brush,
                     Data = new CombinedGeometry(
-                        GeometryCombineMode.Xor,
+                        GeometryCombineMode.Exclude,
                         new EllipseGeometry(new Point(50, 50), 40, 40),
                         new EllipseGeometry(new Point(66, 40), 32, 32))
                 };

@@ -166,9 +166,9 @@ public class WebcamCameraProvider : ICameraProvider, IDisposable
 
         Task.Run(() =>
         {
-            // The name has one-second resolution, so two captures in the same second write to the
-            // same file.
-            var fileName = $"{DateTime.Now:yyyyMMdd_HHmmss}_webcam.jpg";
+            // The name includes milliseconds, so two captures in the same second get their own
+            // files.
+            var fileName = $"{DateTime.Now:yyyyMMdd_HHmmss_fff}_webcam.jpg";
             var filePath = Path.Combine(_captureFolder, fileName);
             var encoder = new JpegBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(frame));
@@ -177,11 +177,15 @@ public class WebcamCameraProvider : ICameraProvider, IDisposable
                 encoder.Save(fs);
             }
             Log($"Saved '{fileName}'");
-            // Raised on a thread-pool thread. If encoding or writing fails, the exception stays
-            // inside the task and this event is never raised.
+            // Raised on a thread-pool thread. If encoding or writing fails, this event is never
+            // raised and CameraError reports the failure instead.
             PhotoCaptured?.Invoke(filePath);
             Log("PhotoCaptured raised");
-        });
+        }).ContinueWith(t =>
+        {
+            Log($"Capture save failed: {t.Exception!.GetBaseException()}");
+            CameraError?.Invoke("Capture failed: " + t.Exception.GetBaseException().Message);
+        }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
     public void Dispose()
