@@ -235,7 +235,8 @@ namespace PhotoBoothClient.Views
             bool mirror = _appSettings.MirrorLiveView && _virtualBackgroundImagePath == null;
             int rotation = _boothEvent.CameraRotationDegrees;
             // Normalization applies the same mirror and rotation as the backup copies, then crops
-            // each shot to its slot. A shot whose number has no slot stays uncropped.
+            // each shot to its slot. A shot whose number has no slot, or whose slot has zero width
+            // or height, stays uncropped.
             _normalizedShotPaths = _capturedShots
                 .Select((p, i) =>
                 {
@@ -243,7 +244,7 @@ namespace PhotoBoothClient.Views
                     var slot = _selectedTemplate.Slots.FirstOrDefault(s => s.PhotoNumber == i + 1);
                     // Crop to the slot's aspect ratio once here, so every later screen works
                     // from the already-cropped file.
-                    return slot == null ? normalized : _resultEditingService.CropToAspect(normalized, slot.Width / slot.Height);
+                    return slot == null || slot.Width <= 0 || slot.Height <= 0 ? normalized : _resultEditingService.CropToAspect(normalized, slot.Width / slot.Height);
                 })
                 .ToList();
             // _shotFilters, _shotOverlayElements and _shotFinalPaths are parallel lists indexed by

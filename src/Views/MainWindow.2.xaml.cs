@@ -356,17 +356,17 @@ namespace PhotoBoothClient.Views
                         frame = ImageOrientationHelper.EnsureFrozen(new TransformedBitmap(frame, new ScaleTransform(-1, 1)));
 
                     // _guideShotIndex is 0-based and is updated from the UI thread. It is read
-                    // again below for the cache key, so the value can change between these reads.
+                    // once here, and the same value keys the cache below.
                     var currentShotIndex = _guideShotIndex + 1; // 1-based, in template order
                     var capturedCount = _livePreviewCapturedSources.Count;
 
                     // The static base is rebuilt only when the slot being shot or the number of
                     // captured photos changes. Otherwise each frame only composites the live slot
                     // onto the cached base.
-                    if (staticBase == null || staticBaseForShotIndex != _guideShotIndex || staticBaseForCapturedCount != capturedCount)
+                    if (staticBase == null || staticBaseForShotIndex != currentShotIndex || staticBaseForCapturedCount != capturedCount)
                     {
                         staticBase = _templates.ComposeStaticBase(template, _livePreviewCapturedSources, scale, background, currentShotIndex, renderPlanImportedBase, renderPlanRunImages);
-                        staticBaseForShotIndex = _guideShotIndex;
+                        staticBaseForShotIndex = currentShotIndex;
                         staticBaseForCapturedCount = capturedCount;
                     }
 

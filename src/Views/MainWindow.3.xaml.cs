@@ -62,6 +62,7 @@ public partial class MainWindow : Window
             AiPortraitGeneratingOverlay.Visibility = Visibility.Visible;
             AiPortraitFailedOverlay.Visibility = Visibility.Collapsed;
             RegenerateAiPortraitButton.Visibility = Visibility.Collapsed;
+            AiPortraitResultImage.Visibility = Visibility.Collapsed;
         }
     }
 

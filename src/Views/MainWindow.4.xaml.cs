@@ -194,11 +194,13 @@ namespace PhotoBoothClient.Views
 
         private void ResumeResultScreenTimeout()
         {
-            // The guard keeps an unmatched Resume from driving the count below zero.
-            if (_resultScreenTimeoutPauseRefCount > 0)
+            // An unmatched Resume, such as one left over from a guest the reset already cleared,
+            // changes nothing: it neither drives the count below zero nor starts a drain.
+            if (_resultScreenTimeoutPauseRefCount == 0)
             {
-                _resultScreenTimeoutPauseRefCount--;
+                return;
             }
+            _resultScreenTimeoutPauseRefCount--;
 
             // Time stays frozen until every pause has been matched by a Resume.
             if (_resultScreenTimeoutPauseRefCount > 0)

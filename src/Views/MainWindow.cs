@@ -132,6 +132,7 @@ namespace PhotoBoothClient.Views
         {
             if (_capturingSession) return;
             _capturingSession = true;
+            bool restarted = false;
 
             try
             {
@@ -191,7 +192,9 @@ namespace PhotoBoothClient.Views
                     _capturingSession = false;
                     // Restarts a fresh session immediately after a guest cancel. The flag is
                     // cleared first because the guard at the top of this method would otherwise
-                    // return at once; the finally block clears it again, which is harmless.
+                    // return at once; the restarted session then owns it, so the finally block
+                    // leaves it set.
+                    restarted = true;
                     _ = StartCaptureSessionAsync();
                     return;
                 }
@@ -224,7 +227,7 @@ namespace PhotoBoothClient.Views
             }
             finally
             {
-                _capturingSession = false;
+                if (!restarted) _capturingSession = false;
             }
         }
 

@@ -264,6 +264,7 @@ public partial class MainWindow : Window
             _virtualBackgroundHQ.Dispose();
             StopIdleSlideshow();
             _gifPlayer.Stop();
+            _fileOrganizerTimer.Stop();
         };
     }
 
