@@ -183,14 +183,14 @@ public partial class AiPortraitTransformWindow : Window
             // The index is zero-based and the tokens are one-based, so answers[0] fills @answer1.
             var token = $"@answer{i + 1}";
             // The check and the replacement both ignore case, so "@Answer1" in a pack prompt is
-            // filled as well. Regex.Escape keeps the token literal; the answer itself goes in as a
-            // replacement pattern, so a "$" in guest text is read as a substitution marker.
+            // filled as well. Regex.Escape keeps the token literal, and the evaluator inserts the
+            // answer as plain text, so a "$" in guest text is kept as typed.
             if (result.Contains(token, StringComparison.OrdinalIgnoreCase))
             {
                 result = Regex.Replace(
                     result,
                     Regex.Escape(token),
-                    answer,
+                    _ => answer,
                     RegexOptions.IgnoreCase);
             }
             else
@@ -392,7 +392,7 @@ public partial class AiPortraitTransformWindow : Window
             // The result file is recorded here so that Try Again, Cancel or closing without
             // accepting can delete it. It is kept only once Accept hands it to the caller.
             _pendingResultPath = result.ImagePath;
-            ResultImage.Source = new BitmapImage(new Uri(result.ImagePath));
+            ResultImage.Source = ThumbnailLoader.Load(result.ImagePath);
             PickerPanel.Visibility = Visibility.Collapsed;
             ResultPanel.Visibility = Visibility.Visible;
         }

@@ -34,6 +34,7 @@ public partial class AlignLivePreviewElementsWindow : Window
     /// </summary>
     private readonly BoothEvent _event;
     private ICameraProvider? _camera;
+    private bool _closed;
 
     private readonly double _iconBaseSize;
     private double _iconOffsetX, _iconOffsetY, _iconScale;
@@ -62,7 +63,7 @@ public partial class AlignLivePreviewElementsWindow : Window
 
         // The camera is created on a background path after construction, so it is disposed only
         // when the window closes, whatever state it reached.
-        Closed += (_, _) => _camera?.Dispose();
+        Closed += (_, _) => { _closed = true; _camera?.Dispose(); };
         ConnectForPreview();
     }
 
@@ -85,6 +86,9 @@ public partial class AlignLivePreviewElementsWindow : Window
             // marshalled back with BeginInvoke because frames may arrive on another thread.
             Dispatcher.Invoke(() =>
             {
+                // A connect that finishes after the window closed is released again rather than
+                // started on a camera that was already disposed.
+                if (_closed) { _camera!.Dispose(); return; }
                 _camera!.LiveViewFrameReady += frame =>
                     Dispatcher.BeginInvoke(() =>
                     {

@@ -9,6 +9,7 @@ namespace PhotoBoothClient.Views
     {
         private readonly Func<string, Task> _onSend;
         private readonly DispatcherTimer _idleTimer = new() { Interval = TimeSpan.FromSeconds(20) };
+        private bool _closed;
 
         public EnterEmailWindow(Func<string, Task> onSend)
         {
@@ -28,7 +29,7 @@ namespace PhotoBoothClient.Views
             PreviewTouchDown += (_, _) => ResetIdleTimer();
             PreviewKeyDown += (_, _) => ResetIdleTimer();
             Loaded += (_, _) => _idleTimer.Start();
-            Closed += (_, _) => _idleTimer.Stop();
+            Closed += (_, _) => { _closed = true; _idleTimer.Stop(); };
         }
 
         private void ResetIdleTimer()
@@ -65,7 +66,8 @@ namespace PhotoBoothClient.Views
                 // Trimmed because the validity check tolerates surrounding spaces the send should
                 // not receive.
                 await _onSend(EmailBox.Text.Trim());
-                DialogResult = true;
+                // The guest may have cancelled while the send ran; a closed dialog takes no result.
+                if (!_closed) DialogResult = true;
             }
             catch (Exception ex)
             {
@@ -74,8 +76,9 @@ namespace PhotoBoothClient.Views
                 SendButton.IsEnabled = true;
                 EmailBox.IsEnabled = true;
                 LoadingBar.Visibility = Visibility.Collapsed;
-                // After a failure the guest gets a fresh 20 seconds to retry or leave.
-                _idleTimer.Start();
+                // After a failure the guest gets a fresh 20 seconds to retry or leave, unless the
+                // dialog was already closed.
+                if (!_closed) _idleTimer.Start();
             }
         }
 

@@ -90,9 +90,12 @@ namespace PhotoBoothClient.Views
             try
             {
                 // Downloads run one after another, and the summary is refreshed only after all of
-                // them finish.
+                // them finish. A failed download is skipped so the rest still run.
                 foreach (var templateId in _event.ResolvedFavoriteTemplateIds)
-                    await _eventSyncService.DownloadTemplateIfMissingAsync(templateId);
+                {
+                    try { await _eventSyncService.DownloadTemplateIfMissingAsync(templateId); }
+                    catch { }
+                }
 
                 RefreshSelectedTemplateText();
             }

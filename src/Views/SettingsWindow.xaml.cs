@@ -23,6 +23,8 @@ public partial class SettingsWindow : Window
     private bool _populatingCombo;
     private bool _populatingCameraList;
     private bool _showingTestPhoto;
+    private bool _closed;
+    private Action<BitmapSource>? _liveViewFrameHandler;
 
     public SettingsWindow(AuthService authService)
     {
@@ -106,6 +108,7 @@ public partial class SettingsWindow : Window
         {
             // The provider holds the camera connection, so it is released when the window closes,
             // whether the user saved or cancelled.
+            _closed = true;
             _camera.Dispose();
             _uploadStatusTimer.Stop();
         };
@@ -936,10 +939,16 @@ public partial class SettingsWindow : Window
             {
                 Dispatcher.Invoke(() =>
                 {
+                    // A connect that finishes after the window closed is released again rather
+                    // than started on a camera that was already disposed.
+                    if (_closed) { _camera.Dispose(); return; }
                     StatusText.Text = "● Camera connected";
 
-                    // Frames arrive off the UI thread. Each one is posted to the Dispatcher.
-                    _camera.LiveViewFrameReady += frame =>
+                    // Frames arrive off the UI thread. Each one is posted to the Dispatcher. The
+                    // previous handler is removed first, so reconnecting the same provider draws
+                    // each frame once.
+                    _camera.LiveViewFrameReady -= _liveViewFrameHandler;
+                    _liveViewFrameHandler = frame =>
                     {
                         Dispatcher.BeginInvoke(() =>
                         {
@@ -956,6 +965,7 @@ public partial class SettingsWindow : Window
                             }
                         });
                     };
+                    _camera.LiveViewFrameReady += _liveViewFrameHandler;
                     _camera.StartLiveView();
 
                     // The exposure property combos exist only for CameraService. A webcam leaves
@@ -1128,13 +1138,14 @@ public partial class SettingsWindow : Window
 
         // Only overwrite the saved camera preference when the Canon panel is
         // actually what was on screen; otherwise these combos still hold
-        // whatever the previously-selected camera's properties looked like.
+        // whatever the previously-selected camera's properties looked like. An empty combo (no
+        // camera connected) keeps the stored value.
         if (_settings.CameraKind == CameraKind.Canon)
         {
-            _settings.PreferredTv = (ShutterSpeedCombo.SelectedItem as PropertyOption)?.Value;
-            _settings.PreferredAv = (ApertureCombo.SelectedItem as PropertyOption)?.Value;
-            _settings.PreferredIso = (IsoCombo.SelectedItem as PropertyOption)?.Value;
-            _settings.PreferredWhiteBalance = (WhiteBalanceCombo.SelectedItem as PropertyOption)?.Value;
+            _settings.PreferredTv = (ShutterSpeedCombo.SelectedItem as PropertyOption)?.Value ?? _settings.PreferredTv;
+            _settings.PreferredAv = (ApertureCombo.SelectedItem as PropertyOption)?.Value ?? _settings.PreferredAv;
+            _settings.PreferredIso = (IsoCombo.SelectedItem as PropertyOption)?.Value ?? _settings.PreferredIso;
+            _settings.PreferredWhiteBalance = (WhiteBalanceCombo.SelectedItem as PropertyOption)?.Value ?? _settings.PreferredWhiteBalance;
         }
 
         _settingsService.Save(_settings);

@@ -366,6 +366,9 @@ public partial class SharingStationWindow : Window
         _carouselItems = finalFiles.Concat(rawFiles).Concat(gifFiles).ToList();
 
         _carouselIndex = 0;
+        // Cleared so Print and Email never act on the previous session's photo when this one has
+        // none.
+        _selectedPhotoPath = null;
         NoCarouselPhotosText.Visibility = _carouselItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // One empty-check hides or shows the image, the navigation, the counter and the thumbnail

@@ -85,9 +85,8 @@ public partial class StickerSelectionWindow : Window
 
 	private void DoneButton_Click(object sender, RoutedEventArgs e)
 	{
-		// The check counts the set, which can still hold Ids absent from the library, so Done may
-		// pass with an empty list.
-		if (_selectedIds.Count == 0)
+		// Only Ids still in the library count, so stale saved Ids cannot pass an empty list.
+		if (!_allStickers.Any(s => _selectedIds.Contains(s.Id)))
 		{
 			MessageBox.Show("Choose at least one sticker.", "Choose Stickers");
 			return;

@@ -112,9 +112,9 @@ public partial class TemplateSelectionWindow : Window
 
 	private void DoneButton_Click(object sender, RoutedEventArgs e)
 	{
-		// Counts the set, which may hold Ids for templates not loaded, so the list passed on can
-		// still be empty.
-		if (_selectedIds.Count == 0)
+		// Only Ids of loaded templates count, so Ids for templates not loaded cannot pass an
+		// empty list.
+		if (!_allTemplates.Any(t => _selectedIds.Contains(t.Id)))
 		{
 			MessageBox.Show("Choose at least one template.", "Choose Templates");
 			return;
