@@ -22,6 +22,8 @@ public class LocalBackupQueueServiceTests
         bool returned = await Task.WhenAny(enqueue, Task.Delay(5000)) == enqueue;
         using (var writer = new FileStream(shot, FileMode.Open, FileAccess.Write)) writer.WriteByte(1);
         await enqueue;
+        // Gone before a later test's pass could open it and wait for a writer.
+        File.Delete(shot);
 
         Assert.True(returned);
     }
