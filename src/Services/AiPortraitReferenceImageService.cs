@@ -124,8 +124,7 @@ public class AiPortraitReferenceImageService
     private static byte[] ReencodeCapped(string sourceImagePath, int maxDimension, int quality)
     {
         using var input = File.OpenRead(sourceImagePath);
-        var decoder = BitmapFrame.Create(input, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-        BitmapSource source = decoder;
+        BitmapSource source = BitmapFrame.Create(input, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
 
         // Example: a 4000x3000 photo gives scale 1024/4000 = 0.256, so 1024x768; an image already
         // at or under 1024 on its longer side is re-encoded at its own size.
