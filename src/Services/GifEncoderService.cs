@@ -30,13 +30,13 @@ public class GifEncoderService
 
         using var first = ToImageSharp(frames[0]);
         first.Metadata.GetGifMetadata().RepeatCount = 0; // 0 = loop forever
-        ((GifFrameMetadata)first.Frames.RootFrame.Metadata.GetFormatMetadata(GifFormat.Instance))
+        first.Frames.RootFrame.Metadata.GetFormatMetadata(GifFormat.Instance)
             .FrameDelay = delayCentiseconds;
 
         for (var i = 1; i < frames.Count; i++)
         {
             using var next = ToImageSharp(frames[i]);
-            ((GifFrameMetadata)next.Frames.RootFrame.Metadata.GetFormatMetadata(GifFormat.Instance))
+            next.Frames.RootFrame.Metadata.GetFormatMetadata(GifFormat.Instance)
                 .FrameDelay = delayCentiseconds;
             // AddFrame copies the root frame into the first image, so disposing next at the end of
             // the iteration leaves the added frame intact.
