@@ -378,9 +378,8 @@ namespace PhotoBoothClient.Services
 
             // Saving to the host makes the camera send each shot to the PC through the
             // DirItemRequestTransfer event handled in OnObjectEvent.
-            uint saveToHost = kEdsSaveTo_Host;
             IntPtr sendBuf = Marshal.AllocHGlobal(4);
-            Marshal.WriteInt32(sendBuf, (int)saveToHost);
+            Marshal.WriteInt32(sendBuf, (int)kEdsSaveTo_Host);
             int saveToErr = EdsSetPropertyData(_cameraRef, kEdsPropID_SaveTo, 0, 4, sendBuf);
             Marshal.FreeHGlobal(sendBuf);
             Log($"EdsSetPropertyData(SaveTo=Host) -> 0x{saveToErr:X}");
@@ -397,9 +396,8 @@ namespace PhotoBoothClient.Services
 
             // Live view output is routed to the PC; EdsDownloadEvfImage in the poll depends on it.
             // A failure here is only logged, and the connection still counts as successful.
-            uint evfOutputPc = kEdsEvfOutputDevice_PC;
             IntPtr sendBuf2 = Marshal.AllocHGlobal(4);
-            Marshal.WriteInt32(sendBuf2, (int)evfOutputPc);
+            Marshal.WriteInt32(sendBuf2, (int)kEdsEvfOutputDevice_PC);
             int evfErr = EdsSetPropertyData(_cameraRef, kEdsPropID_Evf_OutputDevice, 0, 4, sendBuf2);
             Marshal.FreeHGlobal(sendBuf2);
             Log($"EdsSetPropertyData(Evf_OutputDevice=PC) -> 0x{evfErr:X}");
