@@ -127,16 +127,16 @@ public class ResultEditingService
         int i = 0;
         while (o < pixels.Length)
         {
-            float whiteAmount = mask != null ? mask[i] : 1f;
-            const float WAY = 0.45f, HS = 0.18f, HL = 0.10980392f;
-            byte sb = Blend(pixels[o],     blurB[i], WAY * whiteAmount);
-            byte sg = Blend(pixels[o + 1], blurG[i], WAY * whiteAmount);
-            byte sr = Blend(pixels[o + 2], blurR[i], WAY * whiteAmount);
-            sb = Blend(sb, blur2B[i], HS * whiteAmount);
-            sg = Blend(sg, blur2G[i], HS * whiteAmount);
-            sr = Blend(sr, blur2R[i], HS * whiteAmount);
+            float maskWeight = mask != null ? mask[i] : 1f;
+            const float BlurStrength = 0.45f, WideBlurStrength = 0.18f, LightStrength = 0.10980392f;
+            byte sb = Blend(pixels[o],     blurB[i], BlurStrength * maskWeight);
+            byte sg = Blend(pixels[o + 1], blurG[i], BlurStrength * maskWeight);
+            byte sr = Blend(pixels[o + 2], blurR[i], BlurStrength * maskWeight);
+            sb = Blend(sb, blur2B[i], WideBlurStrength * maskWeight);
+            sg = Blend(sg, blur2G[i], WideBlurStrength * maskWeight);
+            sr = Blend(sr, blur2R[i], WideBlurStrength * maskWeight);
 
-            float light = HL * whiteAmount; // decreases with mask fade
+            float light = LightStrength * maskWeight; // decreases with mask fade
             const float Ar = 255f, Ag = 200f, Ab = 120f; // warm light color (R,G,B)
             sb = Blend(sb, Ab, light);
             sg = Blend(sg, Ag, light);
