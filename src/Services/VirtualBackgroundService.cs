@@ -84,13 +84,13 @@ public class VirtualBackgroundService : IDisposable
         // share indices pixel for pixel.
         var bgImage = ToBgra32(FitToSize(backgroundImage, w, h));
 
-        (float[] B, float[] G, float[] R) fgColor = default;
+        (float[] B, float[] G, float[] R) bgColor = default;
         if (decontaminate)
         {
             // The radius follows the mask-to-frame upscale ratio. A 1920-wide frame with the 256
             // model gives round(15) = 15, and the result is held to 1..60.
             int decontaminateRadius = Math.Clamp((int)Math.Round(w / (double)_modelSize * 2), 1, 60);
-            fgColor = EstimateBackgroundColor(frame, mask, w, h, decontaminateRadius);
+            bgColor = EstimateBackgroundColor(frame, mask, w, h, decontaminateRadius);
         }
 
         var output = new byte[frame.Length];
@@ -99,9 +99,9 @@ public class VirtualBackgroundService : IDisposable
             float alpha = mask[p];
             if (decontaminate)
             {
-                output[i]     = Blend(Decontaminate(frame[i],     fgColor.B[p], alpha), bgImage[i],     alpha);
-                output[i + 1] = Blend(Decontaminate(frame[i + 1], fgColor.G[p], alpha), bgImage[i + 1], alpha);
-                output[i + 2] = Blend(Decontaminate(frame[i + 2], fgColor.R[p], alpha), bgImage[i + 2], alpha);
+                output[i]     = Blend(Decontaminate(frame[i],     bgColor.B[p], alpha), bgImage[i],     alpha);
+                output[i + 1] = Blend(Decontaminate(frame[i + 1], bgColor.G[p], alpha), bgImage[i + 1], alpha);
+                output[i + 2] = Blend(Decontaminate(frame[i + 2], bgColor.R[p], alpha), bgImage[i + 2], alpha);
             }
             else
             {
@@ -135,11 +135,11 @@ public class VirtualBackgroundService : IDisposable
         var inferenceMask = RunSegmentation(sourceFrame);
         var frame = ToBgra32(sourceFrame);
         var mask = UpscaleAndFeatherMask(inferenceMask, _modelSize, _modelSize, w, h, frame);
-        (float[] B, float[] G, float[] R) fg = default;
+        (float[] B, float[] G, float[] R) bgColor = default;
         if (decontaminate)
         {
             int decontaminateRadius = Math.Clamp((int)Math.Round(w / (double)_modelSize * 2), 1, 60);
-            fg = EstimateBackgroundColor(frame, mask, w, h, decontaminateRadius);
+            bgColor = EstimateBackgroundColor(frame, mask, w, h, decontaminateRadius);
         }
 
         var output = new byte[frame.Length];
@@ -148,9 +148,9 @@ public class VirtualBackgroundService : IDisposable
             float alpha = mask[p];
             if (decontaminate)
             {
-                output[i]     = Decontaminate(frame[i],     fg.B[p], alpha);
-                output[i + 1] = Decontaminate(frame[i + 1], fg.G[p], alpha);
-                output[i + 2] = Decontaminate(frame[i + 2], fg.R[p], alpha);
+                output[i]     = Decontaminate(frame[i],     bgColor.B[p], alpha);
+                output[i + 1] = Decontaminate(frame[i + 1], bgColor.G[p], alpha);
+                output[i + 2] = Decontaminate(frame[i + 2], bgColor.R[p], alpha);
             }
             else
             {
