@@ -557,7 +557,7 @@ public class VirtualBackgroundService : IDisposable
 
     private static float[] BoxBlurPass(float[] src, int w, int h, int radius)
     {
-        var tmp = new float[w * h];
+        var horiz = new float[w * h];
         for (int y = 0; y < h; y++)
         {
             int rowStart = y * w;
@@ -569,7 +569,7 @@ public class VirtualBackgroundService : IDisposable
                 sum += src[rowStart + Math.Clamp(x, 0, w - 1)];
             for (int x = 0; x < w; x++)
             {
-                tmp[rowStart + x] = sum / (radius * 2 + 1);
+                horiz[rowStart + x] = sum / (radius * 2 + 1);
                 int add = Math.Clamp(x + radius + 1, 0, w - 1);
                 int sub = Math.Clamp(x - radius, 0, w - 1);
                 sum += src[rowStart + add] - src[rowStart + sub];
@@ -580,13 +580,13 @@ public class VirtualBackgroundService : IDisposable
         {
             float sum = 0;
             for (int y = -radius; y <= radius; y++)
-                sum += tmp[Math.Clamp(y, 0, h - 1) * w + x];
+                sum += horiz[Math.Clamp(y, 0, h - 1) * w + x];
             for (int y = 0; y < h; y++)
             {
                 output[y * w + x] = sum / (radius * 2 + 1);
                 int add = Math.Clamp(y + radius + 1, 0, h - 1);
                 int sub = Math.Clamp(y - radius, 0, h - 1);
-                sum += tmp[add * w + x] - tmp[sub * w + x];
+                sum += horiz[add * w + x] - horiz[sub * w + x];
             }
         }
         return output;
