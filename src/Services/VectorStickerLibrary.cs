@@ -530,7 +530,7 @@ public static class VectorStickerLibrary
             shape.Stroke = brush;
             // This matches MainStrokeThickness, so forced lines look the same weight as
             // outline-mode figures.
-            shape.StrokeThickness = 6.0;
+            shape.StrokeThickness = MainStrokeThickness;
             shape.StrokeLineJoin = PenLineJoin.Round;
             shape.StrokeStartLineCap = PenLineCap.Round;
             shape.StrokeEndLineCap = PenLineCap.Round;
