@@ -84,7 +84,7 @@ public static class VectorStickerLibrary
                 {
                     // In outline mode a single path avoids the inner seams that the overlapping
                     // ellipses and triangle would show when stroked.
-                    canvas.Children.Add(StrokeOnlyPath(HeartFigure(), alwaysLine: false));
+                    canvas.Children.Add(FigurePath(HeartFigure(), alwaysLine: false));
                     break;
                 }
                 var leftLobe  = Ov(55, 55); Canvas.SetLeft(leftLobe,  2);  Canvas.SetTop(leftLobe, 10);
@@ -181,7 +181,7 @@ public static class VectorStickerLibrary
                             new Point(40, 35), new Point(35, 10), new Point(50, 3), isStroked: true));
                         petalFigure.Segments.Add(new BezierSegment(
                             new Point(65, 10), new Point(60, 35), new Point(50, 50), isStroked: true));
-                        var petalPath = StrokeOnlyPath(petalFigure, alwaysLine: false);
+                        var petalPath = FigurePath(petalFigure, alwaysLine: false);
                         // The rotation centre is given in canvas units (50, 50) because the petal
                         // geometry is written in canvas coordinates, not relative to the shape.
                         petalPath.RenderTransform = new RotateTransform(i * 60, 50, 50);
@@ -389,20 +389,20 @@ public static class VectorStickerLibrary
 
             case "squiggle":
                 // 3-lobe S-curve.
-                var squigglePath = new PathFigure
+                var squiggleFigure = new PathFigure
                 {
                     StartPoint = new Point(3, 55),
                 };
                 // Endpoints at x 35, 65 and 97 share y 55, while the controls alternate up (15)
                 // and down (90) to make the lobes.
-                squigglePath.Segments.Add(new QuadraticBezierSegment(
+                squiggleFigure.Segments.Add(new QuadraticBezierSegment(
                     new Point(20, 15), new Point(35, 55), isStroked: true));
-                squigglePath.Segments.Add(new QuadraticBezierSegment(
+                squiggleFigure.Segments.Add(new QuadraticBezierSegment(
                     new Point(50, 90), new Point(65, 55), isStroked: true));
-                squigglePath.Segments.Add(new QuadraticBezierSegment(
+                squiggleFigure.Segments.Add(new QuadraticBezierSegment(
                     new Point(80, 15), new Point(97, 55), isStroked: true));
                 // This is an open curve, so it is always stroked rather than filled.
-                canvas.Children.Add(StrokeOnlyPath(squigglePath, alwaysLine: true));
+                canvas.Children.Add(FigurePath(squiggleFigure, alwaysLine: true));
                 break;
 
             case "curlyarrow":
@@ -410,7 +410,7 @@ public static class VectorStickerLibrary
                 arrowFigure.Segments.Add(new BezierSegment(
                     new Point(85, 5), new Point(95, 55), new Point(60, 80),
                     isStroked: true));
-                canvas.Children.Add(StrokeOnlyPath(arrowFigure, alwaysLine: true));
+                canvas.Children.Add(FigurePath(arrowFigure, alwaysLine: true));
                 // The arrowhead polyline ends at (60, 80), the same point as the curve's end.
                 canvas.Children.Add(StrokeOnly<Polyline>(new Polyline
                 {
@@ -420,29 +420,29 @@ public static class VectorStickerLibrary
 
             case "linkedhearts":
                 // Two small hearts side-by-side, slightly overlapping.
-                canvas.Children.Add(StrokeOnlyPath(
+                canvas.Children.Add(FigurePath(
                     TransformFigure(HeartFigure(), 0.55, 2, 8),
                     alwaysLine: false));
-                canvas.Children.Add(StrokeOnlyPath(
+                canvas.Children.Add(FigurePath(
                     TransformFigure(HeartFigure(), 0.55, 38, 8),
                     alwaysLine: false));
                 // Under-loop banner connecting both ends.
                 var banner = new PathFigure { StartPoint = new Point(25, 78) };
                 banner.Segments.Add(new QuadraticBezierSegment(
                     new Point(50, 95), new Point(75, 78), isStroked: true));
-                canvas.Children.Add(StrokeOnlyPath(banner, alwaysLine: true));
+                canvas.Children.Add(FigurePath(banner, alwaysLine: true));
                 break;
 
             case "sparklecluster":
                 // Scale 0.55 at (8, 8) spans 8–63. Scale 0.28 at (62, 15) spans 62–90 across and
                 // 15–43 down. Scale 0.22 at (68, 55) spans 68–90 across and 55–77 down.
-                canvas.Children.Add(StrokeOnlyPath(
+                canvas.Children.Add(FigurePath(
                     TransformFigure(PolygonFigure("50,0 65,35 100,50 65,65 50,100 35,65 0,50 35,35"), 0.55, 8, 8),
                     alwaysLine: false));
-                canvas.Children.Add(StrokeOnlyPath(
+                canvas.Children.Add(FigurePath(
                     TransformFigure(PolygonFigure("50,0 65,35 100,50 65,65 50,100 35,65 0,50 35,35"), 0.28, 62, 15),
                     alwaysLine: false));
-                canvas.Children.Add(StrokeOnlyPath(
+                canvas.Children.Add(FigurePath(
                     TransformFigure(PolygonFigure("50,0 65,35 100,50 65,65 50,100 35,65 0,50 35,35"), 0.22, 68, 55),
                     alwaysLine: false));
                 break;
@@ -453,7 +453,7 @@ public static class VectorStickerLibrary
                 canvas.Children.Add(speechBubble);
                 canvas.Children.Add(speechTail);
                 // Heart inside the bubble.
-                canvas.Children.Add(StrokeOnlyPath(
+                canvas.Children.Add(FigurePath(
                     TransformFigure(HeartFigure(), 0.40, 30, 18),
                     alwaysLine: false));
                 break;
@@ -545,7 +545,7 @@ public static class VectorStickerLibrary
         // `alwaysLine = true` forces stroke-only rendering even when the
         // outline flag is off — squiggle / curly arrow / banner all want
         // hand-drawn lines rather than filled body shapes.
-        Path StrokeOnlyPath(PathFigure figure, bool alwaysLine = false, double scale = 1.0, double offsetX = 0.0, double offsetY = 0.0)
+        Path FigurePath(PathFigure figure, bool alwaysLine = false, double scale = 1.0, double offsetX = 0.0, double offsetY = 0.0)
         {
             // Skips the copy when the parameters are the identity, so the caller's figure is used
             // directly.
