@@ -27,7 +27,7 @@ namespace PhotoBoothClient.Views
         private Border BuildShotThumbnailBorder(int index, bool interactive)
         {
             BitmapSource thumbnail = LoadReviewShotVisual(index);
-            _camera.LogDiagnostic($"BuildShotThumbnailBorder: shot {index} (interactive={interactive}) - " + $"path={_capturedShots[index]}, decoded {thumbnail.PixelWidth}x{thumbnail.PixelHeight}");
+            _camera.LogDiagnostic($"BuildShotThumbnailBorder: shot {index} (interactive={interactive}) - path={_capturedShots[index]}, decoded {thumbnail.PixelWidth}x{thumbnail.PixelHeight}");
 
             // Center-crop the thumbnail to the target photo slot's aspect ratio — the same
             // framing the printed photo will have — rather than showing the camera's native one.
@@ -115,7 +115,7 @@ namespace PhotoBoothClient.Views
                 {
                     ShotThumbnailStack.Children.Add(border);
                 }
-                _camera.LogDiagnostic($"AddShotThumbnail: added shot {index} - " + $"stack now has {ShotThumbnailStack.Children.Count} item(s), panel visibility={ShotThumbnailPanel.Visibility}, column width={ShotThumbnailColumn.ActualWidth}");
+                _camera.LogDiagnostic($"AddShotThumbnail: added shot {index} - stack now has {ShotThumbnailStack.Children.Count} item(s), panel visibility={ShotThumbnailPanel.Visibility}, column width={ShotThumbnailColumn.ActualWidth}");
             }
             catch (Exception ex)
             {
