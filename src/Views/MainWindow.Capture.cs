@@ -655,7 +655,7 @@ namespace PhotoBoothClient.Views
                 // Limits burst grabs to about 8 frames per second (120 ms apart), with
                 // MaxBurstFrameCount as the upper limit; MinValue makes the first frame always
                 // pass.
-                if ((now - _lastBurstGrabUtc).TotalMilliseconds < 120) return;
+                if ((now - _lastBurstGrabUtc).TotalMilliseconds < BurstFrameIntervalMs) return;
 
                 _lastBurstGrabUtc = now;
                 _sessionBurstFrames.Add(frame);
