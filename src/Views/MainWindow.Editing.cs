@@ -138,7 +138,7 @@ namespace PhotoBoothClient.Views
 
         private void BuildStickerPickerPanel()
         {
-            var grid = new WrapPanel { Width = 260 };
+            var panel = new WrapPanel { Width = 260 };
             var allStickers = new CustomStickerLibraryService().LoadAll();
             // When the event has favorite stickers, only those are offered;
             // otherwise every available sticker is listed.
@@ -187,10 +187,10 @@ namespace PhotoBoothClient.Views
                     UpdateSelectionHighlight();
                 };
 
-                grid.Children.Add(button);
+                panel.Children.Add(button);
             }
 
-            StickerPanelContent.Children.Add(grid);
+            StickerPanelContent.Children.Add(panel);
         }
 
         private void BuildTextEntryPanel()

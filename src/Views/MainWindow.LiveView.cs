@@ -737,12 +737,12 @@ namespace PhotoBoothClient.Views
         private void RefreshIdleSlideshowPhotos()
         {
             var outputRoot = AppPaths.OutputRoot;
-            var kioskPrefix = $"event_{_boothEvent.Id}_";
+            var fileNamePrefix = $"event_{_boothEvent.Id}_";
 
             // Groups this event's captures by session (falling back to the file name without
             // extension), prefers a glam file within each session, then the most recently
             // created one, and orders the sessions newest first.
-            _idleSlideshowPhotos = EventFileOrganizerService.FindFiles(_boothEvent.Id, outputRoot, "Output", "*.jpg", kioskPrefix)
+            _idleSlideshowPhotos = EventFileOrganizerService.FindFiles(_boothEvent.Id, outputRoot, "Output", "*.jpg", fileNamePrefix)
                 .GroupBy(p => LocalGalleryFileNaming.ExtractSessionId(System.IO.Path.GetFileName(p), _boothEvent.Id) ?? System.IO.Path.GetFileNameWithoutExtension(p))
                 .Select(g => g
                     .OrderByDescending(p => p.Contains("_glam", StringComparison.OrdinalIgnoreCase))

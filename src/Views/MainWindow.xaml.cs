@@ -199,10 +199,10 @@ public partial class MainWindow : Window
 
         BrandingHelper.Apply(_authService.CurrentTenant, Resources, BrandNameText, BrandLogo);
 
-        var livePreviewIconPath = _boothEvent.LivePreviewIconPath is not null && File.Exists(_boothEvent.LivePreviewIconPath);
-        LivePreviewTapToStartIcon.Source = ThumbnailLoader.Load(livePreviewIconPath ? _boothEvent.LivePreviewIconPath! : AppPaths.DefaultLivePreviewIconPath, true);
+        var hasCustomLivePreviewIcon = _boothEvent.LivePreviewIconPath is not null && File.Exists(_boothEvent.LivePreviewIconPath);
+        LivePreviewTapToStartIcon.Source = ThumbnailLoader.Load(hasCustomLivePreviewIcon ? _boothEvent.LivePreviewIconPath! : AppPaths.DefaultLivePreviewIconPath, true);
         // A custom icon gets a larger base size (260) than the bundled default (100).
-        _livePreviewIconBaseSize = livePreviewIconPath ? 260 : 100;
+        _livePreviewIconBaseSize = hasCustomLivePreviewIcon ? 260 : 100;
 
         // With exactly one favorite, the template is fixed up front and the chooser is skipped;
         // shot count is at least 1 even for a template reporting zero slots.
