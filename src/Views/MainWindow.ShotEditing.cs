@@ -71,8 +71,7 @@ namespace PhotoBoothClient.Views
             };
             if (interactive)
             {
-                int capturedIndex = index;
-                border.MouseLeftButtonDown += (_, _) => ShowShotPreviewOverlay(capturedIndex);
+                border.MouseLeftButtonDown += (_, _) => ShowShotPreviewOverlay(index);
             }
             return border;
         }
