@@ -380,8 +380,7 @@ public partial class AiPortraitTransformWindow : Window
 
         try
         {
-            AiPortraitGenerationResult result;
-            result = await _aiGeneration.GenerateAsync(_sourceImagePath, prompt, referenceImagePaths, cancellationToken);
+            var result = await _aiGeneration.GenerateAsync(_sourceImagePath, prompt, referenceImagePaths, cancellationToken);
 
             // The window may have been closed while the request ran; touching its controls after
             // that would act on a window the guest has already left. OnClosed sets this flag
