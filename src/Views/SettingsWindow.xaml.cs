@@ -587,11 +587,11 @@ public partial class SettingsWindow : Window
         try
         {
             // Double quotes are stripped so the name cannot close the quoted /n argument early.
-            string quotedName = printerName.Replace("\"", "");
+            string unquotedName = printerName.Replace("\"", "");
             Process.Start(new ProcessStartInfo
             {
                 FileName = "rundll32.exe",
-                Arguments = $"printui.dll,PrintUIEntry /e /n \"{quotedName}\"",
+                Arguments = $"printui.dll,PrintUIEntry /e /n \"{unquotedName}\"",
                 UseShellExecute = true,
             });
         }
