@@ -1,6 +1,5 @@
 using PhotoBoothClient.Models;
 using PhotoBoothClient.Services;
-using PhotoBoothClient.Views;
 using QRCoder;
 using System;
 using System.Collections.Generic;
